@@ -69,12 +69,12 @@ public class TrayTests : IDisposable {
 
     // Hands the monitor's window the message Windows sends when the console display changes.
     private void Display(int state) {
-        object monitor = Field("displayMonitor");
+        NativeWindow monitor = (NativeWindow)Field("displayMonitor");
         IntPtr setting = Marshal.AllocHGlobal(24);
         Marshal.Copy(new Guid("6FE69556-704A-47A0-8F24-C28D936FDA47").ToByteArray(), 0, setting, 16);
         Marshal.WriteInt32(setting, 16, 4);
         Marshal.WriteInt32(setting, 20, state);
-        Message message = Message.Create(((NativeWindow)monitor).Handle, 0x0218, (IntPtr)0x8013, setting);
+        Message message = Message.Create(monitor.Handle, 0x0218, (IntPtr)0x8013, setting);
         object[] arguments = { message };
         typeof(NativeWindow).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance)
             .Invoke(monitor, arguments);
