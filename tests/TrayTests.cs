@@ -16,7 +16,6 @@ public class TrayTests : IDisposable {
     private KeyboardLightingContext context;
 
     public TrayTests() {
-        File.Delete(AppFiles.Status);
         AppSettings.FollowMonitor = true;
         DarkMountLighting.Execute("on");
     }
