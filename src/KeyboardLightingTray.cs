@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
@@ -114,8 +115,7 @@ internal sealed class KeyboardLightingContext : ApplicationContext {
             lastRead = DateTime.UtcNow;
             string error = e.Error == null ? null : e.Error.Message;
             if (e.Error == null) {
-                System.Collections.Generic.Dictionary<string, object> result =
-                    (System.Collections.Generic.Dictionary<string, object>)e.Result;
+                Dictionary<string, object> result = (Dictionary<string, object>)e.Result;
                 // A missing or non-boolean "available" or "enabled" is treated as false.
                 available = result.ContainsKey("available") && result["available"] is bool &&
                             (bool)result["available"];
