@@ -221,8 +221,7 @@ internal sealed class KeyboardLightingContext : ApplicationContext {
 
     private void WriteStatus() {
         try {
-            string directory = AppFiles.Root;
-            Directory.CreateDirectory(directory);
+            Directory.CreateDirectory(AppFiles.Root);
             string status = AppFiles.Status;
             // The status is written to a per-process temporary file and then swapped in, so
             // readers never see a partial file. File.Replace needs an existing target, which is
