@@ -326,12 +326,12 @@ internal static class KeyboardLightingTrayProgram {
             Console.Error.WriteLine("Unknown application option."); return 1;
         }
         string user = WindowsIdentity.GetCurrent().User.Value;
-        const string eventPrefix = @"Local\BranoNixTaskToggle.Tray.";
+        const string namePrefix = @"Local\BranoNixTaskToggle.Tray.";
         bool created;
         // The mutex name includes the user's SID, so there is one instance per user. The Local\
         // prefix scopes it to the session. "created" is false when another instance already holds
         // it, and in that case this process does not own it.
-        using (Mutex previous = new Mutex(true, eventPrefix + user, out created)) {
+        using (Mutex instance = new Mutex(true, namePrefix + user, out created)) {
             bool toggleAtStart = Array.IndexOf(args, "--toggle") >= 0;
             bool exit = Array.IndexOf(args, "--exit") >= 0;
             bool restart = Array.IndexOf(args, "--restart") >= 0;
@@ -339,7 +339,7 @@ internal static class KeyboardLightingTrayProgram {
             // If that doesn't happen, this launch gives up with exit code 1.
             if (!created && restart) {
                 bool acquired;
-                try { acquired = previous.WaitOne(10000); }
+                try { acquired = instance.WaitOne(10000); }
                 catch (AbandonedMutexException) { acquired = true; }
                 if (!acquired) { return 1; }
             } else if (!created) {
@@ -349,7 +349,7 @@ internal static class KeyboardLightingTrayProgram {
                         // event. OpenExisting throws if that instance hasn't created its events
                         // yet, which returns 1.
                         using (EventWaitHandle signal = EventWaitHandle.OpenExisting(
-                            eventPrefix + (exit ? "Exit." : "Toggle.") + user)) {
+                            namePrefix + (exit ? "Exit." : "Toggle.") + user)) {
                             signal.Set();
                         }
                     } catch { return 1; }
@@ -361,9 +361,9 @@ internal static class KeyboardLightingTrayProgram {
             // Both events are auto-reset, so each Set is consumed by exactly one WaitOne in the
             // timer.
             using (EventWaitHandle toggle = new EventWaitHandle(
-                    false, EventResetMode.AutoReset, eventPrefix + "Toggle." + user))
+                    false, EventResetMode.AutoReset, namePrefix + "Toggle." + user))
             using (EventWaitHandle exitSignal = new EventWaitHandle(
-                    false, EventResetMode.AutoReset, eventPrefix + "Exit." + user)) {
+                    false, EventResetMode.AutoReset, namePrefix + "Exit." + user)) {
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
                 using (KeyboardLightingContext context =
