@@ -52,10 +52,10 @@ struct hid_device_info *hid_enumerate(unsigned short vendor_id, unsigned short p
     const char *absent = getenv("KEYBOARD_STUB_ABSENT");
     if ((absent && strcmp(absent, "1") == 0) || (vendor_id && vendor_id != 0x373F) ||
         (product_id && product_id != 0x0001)) return NULL;
-    struct hid_device_info *typing = calloc(2, sizeof *typing);
-    typing[0] = (struct hid_device_info){"stub#typing", 0x373F, 0x0001, none, 0x0100, none, name, 0x01, 0x06, 0, typing + 1, 1};
-    typing[1] = (struct hid_device_info){"stub#lighting", 0x373F, 0x0001, none, 0x0100, none, name, 0xFF00, 0x01, 1, NULL, 1};
-    return typing;
+    struct hid_device_info *devices = calloc(2, sizeof *devices);
+    devices[0] = (struct hid_device_info){"stub#typing", 0x373F, 0x0001, none, 0x0100, none, name, 0x01, 0x06, 0, devices + 1, 1};
+    devices[1] = (struct hid_device_info){"stub#lighting", 0x373F, 0x0001, none, 0x0100, none, name, 0xFF00, 0x01, 1, NULL, 1};
+    return devices;
 }
 
 void hid_free_enumeration(struct hid_device_info *devices) {
